@@ -28,10 +28,10 @@ namespace Watermark
 
                     if (vertices.Length <= 3) { return 0; }    //未识别到二维码
                     //直接从图片矩阵按照大小截取二维码大小 ，并且把水印二维码 覆盖上去
-                    double res = vertices[1].X - vertices[0].X;
-                    double res2 = vertices[2].Y - vertices[0].Y;
+                    double width = vertices[1].X - vertices[0].X;
+                    double height = vertices[2].Y - vertices[0].Y;
 
-                    Rect myRect = new Rect((Point)vertices[0], new Size(res, res2));
+                    Rect myRect = new Rect((Point)vertices[0], new Size(width, height));
                     Cv2.Resize(waterImg, waterImg, myRect.Size);
 
                     Mat image_Roi = new Mat(soursImg, myRect);//在image图像中截取矩阵rect范围的区域

@@ -15,7 +15,7 @@ namespace Watermark
         //-----------------读取参数变量-------------------
         public static string imgIn;
         public static string imgOut;
-        public static string wateimg_new;
+        public static string waterimg_new;
         public static int isSubcatalog;
         public static int ThreadCount;
         public static string suffix;
@@ -44,7 +44,7 @@ namespace Watermark
                      {
                          var image = item;
                          string filename = Path.GetFileName(image);
-                         if (filename == Path.GetFileName(wateimg_new))
+                         if (filename == Path.GetFileName(waterimg_new))
                          {
                              return;
                          }
@@ -53,7 +53,7 @@ namespace Watermark
                          {
                              Directory.CreateDirectory(imgOut);
                          }
-                         int code = MyCV.waterSave(image, wateimg_new, Path.Combine(imgOut, filenameNewTail + suffix + ".jpg"));
+                         int code = MyCV.waterSave(image, waterimg_new, Path.Combine(imgOut, filenameNewTail + suffix + ".jpg"));
                          if (code == 2)
                          {
                              Console.WriteLine(filename + " 读取异常");
@@ -84,24 +84,24 @@ namespace Watermark
         /// </summary>
         public static void init()
         {
-            var GetConfig = new ConfigurationBuilder()
+            var config = new ConfigurationBuilder()
             .SetBasePath(Directory.GetCurrentDirectory())
             .AddJsonFile("settings.json", optional: true, reloadOnChange: true)
             .Build();
-            imgIn = GetConfig.GetSection("in").Value;
+            imgIn = config.GetSection("in").Value;
             if (imgIn.Length == 0)
             {
                 imgIn = Environment.CurrentDirectory;
             }
-            imgOut = GetConfig.GetSection("out").Value;
+            imgOut = config.GetSection("out").Value;
             if (imgOut.Length == 0)
             {
                 imgOut = Path.Combine(Environment.CurrentDirectory, "out");
             }
-            wateimg_new = Path.Combine(Environment.CurrentDirectory, GetConfig.GetSection("waterimg_new").Value);
-            isSubcatalog = int.Parse(GetConfig.GetSection("isSubcatalog").Value);
-            ThreadCount = int.Parse(GetConfig.GetSection("ThreadCount").Value);
-            suffix = GetConfig.GetSection("suffix").Value;
+            waterimg_new = Path.Combine(Environment.CurrentDirectory, config.GetSection("waterimg_new").Value);
+            isSubcatalog = int.Parse(config.GetSection("isSubcatalog").Value);
+            ThreadCount = int.Parse(config.GetSection("ThreadCount").Value);
+            suffix = config.GetSection("suffix").Value;
 
         }
         /// <summary>
@@ -117,11 +117,11 @@ namespace Watermark
             FileInfo[] theFileInfo = theFolder.GetFiles();
             DirectoryInfo[] dirInfo = theFolder.GetDirectories();
             //遍历文件
-            for (int fileNameInFile = 0; fileNameInFile < suffix.Length; fileNameInFile++)
+            for (int suffixIndex = 0; suffixIndex < suffix.Length; suffixIndex++)
             {
                 foreach (FileInfo NextFile in theFileInfo)  //遍历文件
                 {
-                    if (NextFile.Extension.Length > 0 && suffix[fileNameInFile].ToLower().IndexOf(NextFile.Extension.ToLower()) >= 0)
+                    if (NextFile.Extension.Length > 0 && suffix[suffixIndex].ToLower().IndexOf(NextFile.Extension.ToLower()) >= 0)
                     {
                         fileList.Add(NextFile.FullName);
                     }
