@@ -1,8 +1,6 @@
 using OpenCvSharp;
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Security.Cryptography;
 
 namespace Watermark
 {
@@ -43,7 +41,7 @@ namespace Watermark
                     }
 
                     return 1;
-                };
+                }
 
             }
             catch (Exception )

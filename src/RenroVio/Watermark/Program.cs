@@ -38,11 +38,10 @@ namespace Watermark
                 }
                 var taskFactory = new TaskFactory(new LimitedConcurrencyLevelTaskScheduler(ThreadCount));
                 List<Task> tasklist = new List<Task>();
-                foreach (var item in picList)
+                foreach (var image in picList)
                 {
                     var task = taskFactory.StartNew(s =>
                      {
-                         var image = item;
                          string filename = Path.GetFileName(image);
                          if (filename == Path.GetFileName(waterimg_new))
                          {
@@ -64,7 +63,7 @@ namespace Watermark
                              Console.WriteLine(filename + " 未识别到二维码");
                          }
 
-                     }, item);
+                     }, image);
                     tasklist.Add(task);
                 }
                 Task.WaitAll(tasklist.ToArray());
