@@ -83,24 +83,24 @@ namespace Watermark
         /// </summary>
         public static void init()
         {
-            var config = new ConfigurationBuilder()
+            var GetConfig = new ConfigurationBuilder()
             .SetBasePath(Directory.GetCurrentDirectory())
             .AddJsonFile("settings.json", optional: true, reloadOnChange: true)
             .Build();
-            imgIn = config.GetSection("in").Value;
+            imgIn = GetConfig.GetSection("in").Value;
             if (imgIn.Length == 0)
             {
                 imgIn = Environment.CurrentDirectory;
             }
-            imgOut = config.GetSection("out").Value;
+            imgOut = GetConfig.GetSection("out").Value;
             if (imgOut.Length == 0)
             {
                 imgOut = Path.Combine(Environment.CurrentDirectory, "out");
             }
-            waterimg_new = Path.Combine(Environment.CurrentDirectory, config.GetSection("waterimg_new").Value);
-            isSubcatalog = int.Parse(config.GetSection("isSubcatalog").Value);
-            ThreadCount = int.Parse(config.GetSection("ThreadCount").Value);
-            suffix = config.GetSection("suffix").Value;
+            waterimg_new = Path.Combine(Environment.CurrentDirectory, GetConfig.GetSection("waterimg_new").Value);
+            isSubcatalog = int.Parse(GetConfig.GetSection("isSubcatalog").Value);
+            ThreadCount = int.Parse(GetConfig.GetSection("ThreadCount").Value);
+            suffix = GetConfig.GetSection("suffix").Value;
 
         }
         /// <summary>
